@@ -380,6 +380,14 @@ namespace DropWheel
         public UserMessageException(string message) : base(message) { }
     }
 
+    /// <summary>What a job made, what failed, and an optional note such as the size saved.</summary>
+    internal sealed class JobResult
+    {
+        public readonly List<string> Outputs = new List<string>();
+        public readonly List<string> Errors = new List<string>();
+        public string Note;
+    }
+
     internal static class Out
     {
         /// <summary>

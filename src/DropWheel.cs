@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -11,6 +14,20 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace DropWheel
 {
+    /// <summary>
+    /// Kind is the dropped file's category; Unknown comes first, so a default Kind value is
+    /// Unknown.
+    /// </summary>
+    public enum Kind { Unknown, Image, Pdf, Word, Excel, PowerPoint }
+    public enum Target { Pdf, Word, Png, Jpg, Compress, Merge }
+
+    /// <summary>
+    /// Idle is first, so a default WheelPhase value is Idle.
+    /// </summary>
+    public enum WheelPhase { Idle, Working, Done, Error }
+
+    public enum CenterIcon { None, Drop, Close, Check, Error, Spinner }
+
     /// <summary>The tray icon, the hooks, and the second-instance pipe.</summary>
     internal sealed class TrayApp : ApplicationContext
     {
@@ -273,8 +290,9 @@ namespace DropWheel
             _tray.Visible = false;
             _hook.Dispose();
             // The hotkey window's handle is destroyed. This ends the hotkey messages before the
-            // message loop stops.
-            _hotkeys.DestroyHandle();
+            // message loop stops. Mono throws destroying a bare NativeWindow's handle, so there the
+            // hotkeys end with the process.
+            if (Native.IsWindows) _hotkeys.DestroyHandle();
             ExitThread();
         }
 
@@ -362,9 +380,9 @@ namespace DropWheel
 
         public HotkeyWindow()
         {
-            // The parent value -3 makes this a message-only window: it is never shown but still
-            // gets WM_HOTKEY.
-            CreateHandle(new CreateParams { Parent = new IntPtr(HwndMessage) });
+            // On Windows the parent value -3 makes this a message-only window: it is never shown but
+            // still gets WM_HOTKEY. Mono can't make one, so there it is a plain hidden window.
+            CreateHandle(Native.IsWindows ? new CreateParams { Parent = new IntPtr(HwndMessage) } : new CreateParams { Caption = "" });
         }
 
         public bool Register(int id, uint mods, uint vk)
