@@ -316,17 +316,20 @@ namespace DropWheel
         {
             var t = new Thread(() =>
             {
+                NamedPipeServerStream next = null;
                 while (true)
                 {
                     try
                     {
-                        // With a single allowed instance the server must be recreated after each
-                        // client. A second launch that connects between two loops waits in Connect
-                        // for up to its 4-second timeout.
-                        using (var server = new NamedPipeServerStream(PipeName, PipeDirection.In,
-                            1, PipeTransmissionMode.Byte, PipeOptions.None))
+                        // The server must be recreated after each client. The next one is made as
+                        // soon as a client connects, so a second launch that connects meanwhile is
+                        // kept for the next loop: under Mono it would otherwise be dropped unread.
+                        using (var server = next ?? new NamedPipeServerStream(PipeName, PipeDirection.In,
+                            2, PipeTransmissionMode.Byte, PipeOptions.None))
                         {
+                            next = null;
                             server.WaitForConnection();
+                            next = new NamedPipeServerStream(PipeName, PipeDirection.In, 2, PipeTransmissionMode.Byte, PipeOptions.None);
                             using (var reader = new StreamReader(server, System.Text.Encoding.UTF8))
                             {
                                 // Each argument travels as one line. Empty lines are dropped and a

@@ -39,7 +39,7 @@ namespace DropWheel.Tests
         }
 
         [Fact]
-        public void TheRunningCopyTakesADragAndASecondLaunchsFileAndConvertsOnAClick()
+        public void TheRunningCopyTakesADragAndLaunchesFilesAndConvertsOnAClick()
         {
             new Settings { AnyApp = true }.Save();
             var output = new StringBuilder();
@@ -57,11 +57,11 @@ namespace DropWheel.Tests
                 Xdo("mouseup 1");
                 WaitFor(() => !WheelShown(), 10);
 
-                // A second launch with a file opens the wheel at the pointer, holding that file.
+                // Launches with a file each, at once, open one wheel at the pointer holding both.
                 var dir = TestFiles.NewDir();
-                var bmp = TestFiles.Image(dir, "pic.bmp", 40, 30, ImageFormat.Bmp);
                 Xdo("mousemove 640 512");
-                Assert.True(Launch("--file", bmp).WaitForExit(30000));
+                var launches = new[] { "pic.bmp", "two.gif" }.Select(n => Launch("--file", TestFiles.Image(dir, n, 40, 30, ImageFormat.Bmp))).ToList();
+                Assert.True(launches.All(p => p.WaitForExit(30000)));
                 WaitFor(WheelShown, 10);
 
                 // Clicking the middle of the PNG sector converts; clicking the result reveals it.
@@ -69,7 +69,7 @@ namespace DropWheel.Tests
                 var hits = (from y in Enumerable.Range(0, 420) from x in Enumerable.Range(0, 420)
                             where WheelRenderer.HitTest(x, y) == png select new { x, y }).ToList();
                 Xdo("mousemove " + (430 + (int)hits.Average(h => h.x)) + " " + (302 + (int)hits.Average(h => h.y)) + " click 1");
-                WaitFor(() => File.Exists(Path.Combine(dir, "pic.png")), 30);
+                WaitFor(() => File.Exists(Path.Combine(dir, "pic.png")) && File.Exists(Path.Combine(dir, "two.png")), 30);
                 Thread.Sleep(500);
                 Xdo("click 1");
                 WaitFor(() => { lock (output) return output.ToString().Contains("pic.png"); }, 10);
