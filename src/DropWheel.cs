@@ -316,6 +316,8 @@ namespace DropWheel
         {
             var t = new Thread(() =>
             {
+                Func<NamedPipeServerStream> newServer = () => new NamedPipeServerStream(PipeName, PipeDirection.In,
+                    2, PipeTransmissionMode.Byte, PipeOptions.None);
                 NamedPipeServerStream next = null;
                 while (true)
                 {
@@ -324,12 +326,11 @@ namespace DropWheel
                         // The server must be recreated after each client. The next one is made as
                         // soon as a client connects, so a second launch that connects meanwhile is
                         // kept for the next loop: under Mono it would otherwise be dropped unread.
-                        using (var server = next ?? new NamedPipeServerStream(PipeName, PipeDirection.In,
-                            2, PipeTransmissionMode.Byte, PipeOptions.None))
+                        using (var server = next ?? newServer())
                         {
                             next = null;
                             server.WaitForConnection();
-                            next = new NamedPipeServerStream(PipeName, PipeDirection.In, 2, PipeTransmissionMode.Byte, PipeOptions.None);
+                            next = newServer();
                             using (var reader = new StreamReader(server, System.Text.Encoding.UTF8))
                             {
                                 // Each argument travels as one line. Empty lines are dropped and a
