@@ -87,8 +87,8 @@ namespace DropWheel
             }
             reason = null;
             // Merge needs at least two inputs. With a single usable file the list is cleared, and
-            // the message says why.
-            if (t == Target.Merge && usable.Count < 2) { reason = usable.Count == 1 ? "Needs 2+ files" : "Not for this file"; usable.Clear(); }
+            // the message says why; with none, the messages below apply.
+            if (t == Target.Merge && usable.Count == 1) { reason = "Needs 2+ files"; usable.Clear(); }
             // The office-converter message wins only when nothing else was usable. Files of the
             // wrong kind fall through to the generic message.
             if (usable.Count == 0 && reason == null) reason = gateBlocked ? "Needs MS Office or LibreOffice" : (files.Count > 1 ? "Not for these files" : "Not for this file");

@@ -437,11 +437,16 @@ namespace DropWheel
                 uint w, h;
                 converter.GetSize(out w, out h);
                 var bmp = new Bitmap((int)w, (int)h, PixelFormat.Format32bppArgb);
-                var data = bmp.LockBits(new Rectangle(0, 0, (int)w, (int)h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                // The buffer size is stride times height, matching the locked GDI+ bitmap, so WIC
-                // writes within it.
-                try { converter.CopyPixels(IntPtr.Zero, (uint)data.Stride, (uint)data.Stride * h, data.Scan0); }
-                finally { bmp.UnlockBits(data); }
+                try
+                {
+                    var data = bmp.LockBits(new Rectangle(0, 0, (int)w, (int)h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                    // The buffer size is stride times height, matching the locked GDI+ bitmap, so WIC
+                    // writes within it.
+                    try { converter.CopyPixels(IntPtr.Zero, (uint)data.Stride, (uint)data.Stride * h, data.Scan0); }
+                    finally { bmp.UnlockBits(data); }
+                }
+                // A failed copy leaves no half-filled bitmap holding GDI+ memory until finalization.
+                catch { bmp.Dispose(); throw; }
                 return bmp;
             }
             catch (System.Runtime.InteropServices.COMException ex)
