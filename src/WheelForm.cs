@@ -437,10 +437,9 @@ namespace DropWheel
             {
                 e.Effect = DragDropEffects.Copy;
                 _dropHappened = true;
-                int idx = h;
                 // StartJob is deferred until after the drop handler returns, so the drag source is
                 // not held while the job starts.
-                BeginInvoke((MethodInvoker)(() => StartJob(idx)));
+                BeginInvoke((MethodInvoker)(() => StartJob(h)));
             }
             else if (h == -1)
             {
