@@ -303,10 +303,10 @@ namespace DropWheel
                     var pw = new SimplePdfWriter(fs);
                     for (int i = 0; i < doc.PageCount; i++)
                     {
-                        float pw2, ph;
+                        float pageW, pageH;
                         // Pages are rendered at 150 and drawn to fill a page of the original size,
                         // so the layout is kept while the content becomes a picture.
-                        using (var bmp = doc.Render(i, 150f, out pw2, out ph))
+                        using (var bmp = doc.Render(i, 150f, out pageW, out pageH))
                         {
                             var jpeg = new PdfImage
                             {
@@ -315,7 +315,7 @@ namespace DropWheel
                                 Width = bmp.Width,
                                 Height = bmp.Height,
                             };
-                            pw.AddImagePage(jpeg, pw2, ph, 0, 0, pw2, ph);
+                            pw.AddImagePage(jpeg, pageW, pageH, 0, 0, pageW, pageH);
                         }
                     }
                     pw.Finish();

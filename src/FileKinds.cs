@@ -60,7 +60,7 @@ namespace DropWheel
         public static List<string> Usable(Target t, IList<string> files, out string reason)
         {
             var usable = new List<string>();
-            bool gateBlocked = false;
+            bool officeMissing = false;
             foreach (var f in files)
             {
                 var k = Of(f);
@@ -82,7 +82,7 @@ namespace DropWheel
                 if (!ok) continue;
                 // Sources that need an office converter are counted separately so the reason can say what is missing.
                 bool converts = IsOffice(k) || (t == Target.Word && k == Kind.Pdf);
-                if (converts && !Office.CanHandle(k, t)) { gateBlocked = true; continue; }
+                if (converts && !Office.CanHandle(k, t)) { officeMissing = true; continue; }
                 usable.Add(f);
             }
             reason = null;
@@ -91,7 +91,7 @@ namespace DropWheel
             if (t == Target.Merge && usable.Count == 1) { reason = "Needs 2+ files"; usable.Clear(); }
             // The office-converter message wins only when nothing else was usable. Files of the
             // wrong kind fall through to the generic message.
-            if (usable.Count == 0 && reason == null) reason = gateBlocked ? "Needs MS Office or LibreOffice" : (files.Count > 1 ? "Not for these files" : "Not for this file");
+            if (usable.Count == 0 && reason == null) reason = officeMissing ? "Needs MS Office or LibreOffice" : (files.Count > 1 ? "Not for these files" : "Not for this file");
             return usable;
         }
 
@@ -107,8 +107,8 @@ namespace DropWheel
                 case Target.Word:
                     return n == 1 ? KindName(usable[0]) + " → Word" : (images == n ? n + " images → 1 doc" : n + " files → Word");
                 case Target.Png: case Target.Jpg:
-                    string ext2 = t == Target.Png ? "PNG" : "JPG";
-                    return n == 1 ? ((pdfs == 1 ? "Pages" : KindName(usable[0])) + " → " + ext2) : (n + " files → " + ext2);
+                    string format = t == Target.Png ? "PNG" : "JPG";
+                    return n == 1 ? ((pdfs == 1 ? "Pages" : KindName(usable[0])) + " → " + format) : (n + " files → " + format);
                 case Target.Compress:
                     return n == 1 ? "Smaller " + (pdfs == 1 ? "PDF" : "image") : "Shrink " + n + " files";
                 case Target.Merge:
