@@ -21,7 +21,7 @@ namespace DropWheel
             // DllImport("pdfium") bind to it. Mono binds a DllImport when it compiles the calling
             // method, so the entry points touch Sync (running this) before calling any such method.
             var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant());
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT) LoadLibrary(Path.Combine(dir, "pdfium.dll"));
+            if (Native.IsWindows) LoadLibrary(Path.Combine(dir, "pdfium.dll"));
             else dlopen(Path.Combine(dir, "libpdfium.so"), 2 /* RTLD_NOW */);
         }
 
