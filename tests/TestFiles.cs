@@ -23,7 +23,7 @@ namespace DropWheel.Tests
             {
                 using (var g = Graphics.FromImage(b))
                 {
-                                        g.FillRectangle(Brushes.Red, 0, 0, w / 2, h);
+                    g.FillRectangle(Brushes.Red, 0, 0, w / 2, h);
                     g.FillRectangle(Brushes.Blue, w / 2, 0, w - w / 2, h);
                 }
                 b.Save(path, format);
